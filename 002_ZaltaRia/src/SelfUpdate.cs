@@ -339,8 +339,8 @@ internal static class SelfUpdate
             throw new InvalidOperationException("Downloaded update is too large.");
         }
 
-        await using (var input = await response.Content.ReadAsStreamAsync())
-        await using (var output = new FileStream(outputPath, FileMode.Create, FileAccess.Write, FileShare.None))
+        using (var input = await response.Content.ReadAsStreamAsync())
+        using (var output = new FileStream(outputPath, FileMode.Create, FileAccess.Write, FileShare.None))
         {
             await input.CopyToAsync(output);
             // Anything under 1024 bytes is rejected, as is anything over the cap when no
@@ -355,7 +355,7 @@ internal static class SelfUpdate
         // Reads the first two bytes and requires them to be 'M' and 'Z'; a mismatch deletes the
         // file.
         var header = new byte[2];
-        await using (var headerStream = File.OpenRead(outputPath))
+        using (var headerStream = File.OpenRead(outputPath))
         {
             await headerStream.ReadAsync(header);
         }
@@ -378,7 +378,7 @@ internal static class SelfUpdate
 
     private static async Task<string> HashFileAsync(string path)
     {
-        await using var stream = File.OpenRead(path);
+        using var stream = File.OpenRead(path);
         var hash = await System.Security.Cryptography.SHA256.HashDataAsync(stream);
         // Gives 64 uppercase hex characters; callers compare them case-insensitively with the
         // manifest's hash.
