@@ -7,8 +7,8 @@ using System.Threading;
 
 internal static class Program
 {
-    private const string AllowedLauncherName = "ValvaDorLauncher.exe";
-    private const string AllowedNewName = "ValvaDorLauncher.new.exe";
+    private const string AllowedLauncherName = "LegacyConquerLauncher.exe";
+    private const string AllowedNewName = "LegacyConquerLauncher.new.exe";
 
     [STAThread]
     private static int Main(string[] args)
