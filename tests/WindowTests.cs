@@ -51,6 +51,23 @@ public sealed class WindowTests
     }
 
     [Fact]
+    public async Task PlayReplacesACorruptSettingsFileAndStartsTheClient()
+    {
+        WriteConfig(Bin, $"{{\"latestUrl\":\"{server.Url("corrupt/latest.txt")}\"}}");
+        File.WriteAllText(Path.Combine(Bin, "launcher-settings.json"), "{\"Fps\":60,");
+        using (var window = new MainWindow())
+        {
+            // A failed launch waits in an error box, so the launch runs aside and the test waits for it to end.
+            var launch = Task.Run(() => Call(window, "LaunchAsync"));
+            WaitFor(() => launch.IsCompleted);
+            await launch;
+        }
+
+        WaitFor(() => File.Exists(Path.Combine(Bin, "conquer-stub.log")));
+        Assert.Equal(PlayerSettings.Displays[0], PlayerSettings.Load().Display);
+    }
+
+    [Fact]
     public async Task OnlineContentFillsThePanelsAndEnablesOnlyHttpsLinks()
     {
         server.Write("content/launcher-content.json", "{\"websiteUrl\":\"https://www.valvador.example/\",\"discordUrl\":\"http://discord.valvador.example/\",\"supportUrl\":\"https://www.valvador.example/support\"}");
