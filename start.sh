@@ -6,7 +6,7 @@ set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 game=$(mkdir -p "${1:-$here/game}" && cd "${1:-$here/game}" && pwd)
 port=${PATCH_SERVER_PORT:-8443}
-for project in 002_ZaltaRia 001_part stubs/game; do dotnet build "$here/$project" -nologo -v q >/dev/null; done
+for project in ZaltaRia LegacyUpdate stubs/game; do dotnet build "$here/$project" -nologo -v q >/dev/null; done
 [ -f "$game/LegacyConquerLauncher.exe" ] || cp -r "$here/out/." "$game/"
 cp "$here/stubs/game/bin/Debug/net48/Conquer.exe" "$game/"
 [ -f "$game/version.dat" ] || echo 1 > "$game/version.dat"
