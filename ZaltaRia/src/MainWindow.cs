@@ -149,18 +149,18 @@ internal sealed class MainWindow : Form
     fpsChoice.SetBounds(20,62,180,30);displayChoice.SetBounds(220,62,240,30);widthChoice.SetBounds(490,62,150,30);heightChoice.SetBounds(670,62,150,30);
     fpsChoice.Items.AddRange(new object[]{"Client default","30 FPS","60 FPS","120 FPS","144 FPS","165 FPS","240 FPS","Uncapped"});
     displayChoice.Items.AddRange(PlayerSettings.Displays);
-    PlayerSettings s;
-    try{s=PlayerSettings.Load();}catch{s=new PlayerSettings();}
+    PlayerSettings saved;
+    try{saved=PlayerSettings.Load();}catch{saved=new PlayerSettings();}
     // A saved FPS value not found in FpsChoices falls back to index 0. Width and height are
     // clamped first because NumericUpDown throws when Value is set outside its Minimum–Maximum
     // range.
-    var fpsIndex=Array.IndexOf(PlayerSettings.FpsChoices,s.Fps);fpsChoice.SelectedIndex=fpsIndex>=0?fpsIndex:0;displayChoice.SelectedItem=s.Display;if(displayChoice.SelectedIndex<0)displayChoice.SelectedIndex=0;widthChoice.Value=Math.Clamp(s.Width,(int)widthChoice.Minimum,(int)widthChoice.Maximum);heightChoice.Value=Math.Clamp(s.Height,(int)heightChoice.Minimum,(int)heightChoice.Maximum);
+    var fpsIndex=Array.IndexOf(PlayerSettings.FpsChoices,saved.Fps);fpsChoice.SelectedIndex=fpsIndex>=0?fpsIndex:0;displayChoice.SelectedItem=saved.Display;if(displayChoice.SelectedIndex<0)displayChoice.SelectedIndex=0;widthChoice.Value=Math.Clamp(saved.Width,(int)widthChoice.Minimum,(int)widthChoice.Maximum);heightChoice.Value=Math.Clamp(saved.Height,(int)heightChoice.Minimum,(int)heightChoice.Maximum);
     foreach(Control c in new Control[]{fpsChoice,displayChoice,widthChoice,heightChoice}){c.BackColor=Theme.Track;c.ForeColor=Theme.White;c.Font=Theme.Text(10);settings.Controls.Add(c);}
     displayChoice.SelectedIndexChanged+=(_,_)=>widthChoice.Enabled=heightChoice.Enabled=displayChoice.SelectedIndex==1; // width/height only apply to display mode 1
     // The selection above was made before the handler was attached, so the enabled state has to be
     // set once here as well.
     widthChoice.Enabled=heightChoice.Enabled=displayChoice.SelectedIndex==1;
-    cursorChoice.Location=new Point(842,67);cursorChoice.Checked=s.CursorFix;cursorChoice.ForeColor=Theme.White;cursorChoice.BackColor=Color.Transparent;cursorChoice.Font=Theme.Text(9.5f,FontStyle.Bold);settings.Controls.Add(cursorChoice);settings.Controls.Add(MakeLabel("Cursor fix",842,40,145,18,8.5f,Theme.Muted,FontStyle.Bold));
+    cursorChoice.Location=new Point(842,67);cursorChoice.Checked=saved.CursorFix;cursorChoice.ForeColor=Theme.White;cursorChoice.BackColor=Color.Transparent;cursorChoice.Font=Theme.Text(9.5f,FontStyle.Bold);settings.Controls.Add(cursorChoice);settings.Controls.Add(MakeLabel("Cursor fix",842,40,145,18,8.5f,Theme.Muted,FontStyle.Bold));
     cursorChoice.Text="Enabled";
     // footer
     launcherUpdate=MakeButton("CHECK LAUNCHER",24,742,205,false);
