@@ -532,10 +532,8 @@ internal sealed class MainWindow : Form
         // in the constructor must stay in the same order and number as that array.
         var settings=new PlayerSettings{Fps=PlayerSettings.FpsChoices[fpsChoice.SelectedIndex],Display=(string)displayChoice.SelectedItem!,Width=(int)widthChoice.Value,Height=(int)heightChoice.Value,CursorFix=cursorChoice.Checked};
         // The previously saved settings are loaded and passed in before Save overwrites them with
-        // the new choices; a corrupt file counts as defaults, as in the constructor, so Save replaces it.
-        PlayerSettings previous;
-        try{previous=PlayerSettings.Load();}catch{previous=new PlayerSettings();}
-        DisplayLaunch.Recover(AppContext.BaseDirectory,previous);
+        // the new choices; if this throws, the window shows the error and nothing is saved.
+        DisplayLaunch.Recover(AppContext.BaseDirectory,PlayerSettings.Load());
         settings.Save();
         // The launcher hides during the start and closes once StartAsync finishes. If the start
         // fails, the catch brings the window back and shows the error.

@@ -17,9 +17,14 @@ internal sealed class PlayerSettings
 
     private static string FilePath => Path.Combine(AppContext.BaseDirectory, "launcher-settings.json");
 
-    public static PlayerSettings Load() => File.Exists(FilePath)
-        ? System.Text.Json.JsonSerializer.Deserialize<PlayerSettings>(File.ReadAllText(FilePath)) ?? new PlayerSettings()
-        : new PlayerSettings();
+    /// <summary>A missing or corrupt file gives the defaults, so the next Save replaces it; a file that cannot be read throws.</summary>
+    public static PlayerSettings Load()
+    {
+        if (!File.Exists(FilePath))
+            return new PlayerSettings();
+        try { return System.Text.Json.JsonSerializer.Deserialize<PlayerSettings>(File.ReadAllText(FilePath)) ?? new PlayerSettings(); }
+        catch (System.Text.Json.JsonException) { return new PlayerSettings(); }
+    }
 
     public void Save() => File.WriteAllText(FilePath, System.Text.Json.JsonSerializer.Serialize(this));
 }
